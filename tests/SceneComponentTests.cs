@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Reflection;
 using UnityEngine;
 using Xunit;
 
@@ -7,9 +6,6 @@ using Xunit;
 
 public class SceneComponentTests
 {
-    static void Serialize(object target, string field, object value) =>
-        target.GetType().GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).SetValue(target, value);
-
     [Fact]
     public void SunColourFollowsTheSunsHeight()
     {
@@ -17,8 +13,8 @@ public class SceneComponentTests
         var light = go.AddComponent<Light>();
         var sun = go.AddComponent<FastSky_Sun_Color>();
         Color day = new Color(1f, 1f, 0.75f), evening = new Color(1f, 0.5f, 0.25f);
-        Serialize(sun, "dayColour", day);
-        Serialize(sun, "eveningColour", evening);
+        Player.Serialize(sun, "dayColour", day);
+        Player.Serialize(sun, "eveningColour", evening);
 
         go.transform.forward = new Vector3(0f, -1f, 0f);
         sun.Send("Update");
