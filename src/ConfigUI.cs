@@ -233,13 +233,13 @@ public class ConfigUI : LocalUIBase
     #region 测速
 
     /// <summary>
-    /// 构建测速 URL（协议 + 域名 + 可选端口 + /speedtest.bin，端口小于 1000 时省略）
+    /// 构建测速基础 URL（协议 + 域名 + 可选端口，端口小于 1000 时省略；测速文件名由 ServerSpeedTester 追加）
     /// </summary>
     string BuildTestUrl(ServerEntry e, bool includePort)
     {
         string port = "";
         if (includePort && e.Port >= 1000) { port = ":" + e.Port; }
-        var url = e.Protocal + e.DomainName + port + "/speedtest.bin";
+        var url = e.Protocal + e.DomainName + port;
         return url;
     }
 

@@ -14,9 +14,9 @@ sealed class Launch : IDisposable
     readonly StringWriter _log = new StringWriter();
     public readonly Player Player;
 
-    public Launch(string scene = "Main")
+    public Launch(string scene = "Main", string dataPath = null)
     {
-        Application.persistentDataPath = Directory.CreateTempSubdirectory().FullName;
+        Application.persistentDataPath = dataPath ?? Directory.CreateTempSubdirectory().FullName;
         SystemConfig.SelectedUpdateServerIndex = SystemConfig.SelectedLoginServerIndex = -1;
         Console.SetOut(TextWriter.Synchronized(_log));
         Player = new Player(scene);
