@@ -175,11 +175,7 @@ namespace YooAsset
         }
     }
 
-    public class DownloadFileStartedEventArgs
-    {
-        public string FileName;
-        public long FileSize;
-    }
+    public class DownloadFileStartedEventArgs { }
 
     public class DownloadProgressChangedEventArgs
     {
@@ -190,11 +186,7 @@ namespace YooAsset
         public float Progress;
     }
 
-    public class DownloadErrorEventArgs
-    {
-        public string FileName;
-        public string ErrorInfo;
-    }
+    public class DownloadErrorEventArgs { }
 
     public class DownloadCompletedEventArgs
     {
@@ -231,7 +223,7 @@ namespace YooAsset
                 await slots.WaitAsync();
                 try
                 {
-                    DownloadFileStarted?.Invoke(new DownloadFileStartedEventArgs { FileName = file.Name, FileSize = file.Size });
+                    DownloadFileStarted?.Invoke(new DownloadFileStartedEventArgs());
                     for (int tried = 0; ; tried++)
                     {
                         try
@@ -248,10 +240,10 @@ namespace YooAsset
                         : (float)progress.CurrentDownloadCount / progress.TotalDownloadCount;
                     DownloadProgressChanged?.Invoke(progress);
                 }
-                catch (Exception e)
+                catch (Exception)
                 {
                     failed = true;
-                    DownloadError?.Invoke(new DownloadErrorEventArgs { FileName = file.Name, ErrorInfo = e.Message });
+                    DownloadError?.Invoke(new DownloadErrorEventArgs());
                 }
                 finally { slots.Release(); }
             }));
