@@ -203,7 +203,13 @@ public class Main : LocalUIBase
             return;
         }
 
-        await Download();
+        if (!await Download())
+        {
+            lblStatus.text = "资源下载失败";
+            btnUpdate.SetEnabled(true);
+            btnConfig?.SetEnabled(true);
+            return;
+        }
 
         lblStatus.text = "检查更新全部完成！";
         btnStart.SetEnabled(true);
@@ -225,14 +231,14 @@ public class Main : LocalUIBase
         return _package.InitializePackageAsync(initParameters);
     }
 
-    async Task Download()
+    async Task<bool> Download()
     {
         int downloadingMaxNum = 10;
         int failedTryAgain = 3;
         var downloaderOptions = new ResourceDownloaderOptions(downloadingMaxNum, failedTryAgain);
         ResourceDownloaderOperation downloader = _package.CreateResourceDownloader(downloaderOptions);
         if (downloader.TotalDownloadCount == 0)
-            return;
+            return true;
        
         downloader.DownloadCompleted += OnDownloadFinishFunction;
         downloader.DownloadError += OnDownloadErrorFunction;
@@ -241,6 +247,7 @@ public class Main : LocalUIBase
         downloader.StartDownload();
 
         await downloader;
+        return downloader.Status == EOperationStatus.Succeed;
     }
 
     private void OnDownloadFinishFunction(DownloadCompletedEventArgs data)
@@ -275,6 +282,7 @@ public class Main : LocalUIBase
 
     private void StartGame()
     {
+        btnStart.SetEnabled(false);
         LaunchGameLogic();
     }
 
@@ -289,6 +297,7 @@ public class Main : LocalUIBase
             if (dllBytes == null)
             {
                 lblStatus.text = $"热更组件下载失败：{dllName}";
+                btnStart.SetEnabled(true);
                 return;
             }
 

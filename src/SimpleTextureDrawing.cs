@@ -23,7 +23,8 @@ public class SimpleTextureDrawing : MonoBehaviour
     private void OnGUI()
     {
         // aTextures needs at least two elements. Each slot is 300 px square at the right edge; the
-        // second starts at y 302, below the first.
+        // second starts at y 302, below the first. Only the repaint event draws.
+        if (Event.current.type != EventType.Repaint) return;
         Graphics.DrawTexture(new Rect(Screen.width - 300, -2, 300, 300), aTextures[0], aMaterial);
         Graphics.DrawTexture(new Rect(Screen.width - 300, 302, 300, 300), aTextures[1], aMaterial);
     }

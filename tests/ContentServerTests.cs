@@ -50,7 +50,7 @@ public class ContentServerTests : IClassFixture<Served>
     }
 
     [Fact]
-    public void UpdateCheckWithNoVersionAnswerFailsAndCanBeRetried()
+    public void UpdateCheckWithNoVersionAnswerOrAMissingBundleFailsAndCanBeRetried()
     {
         using var run = new Launch();
         run.Click("btnConfig");
@@ -59,6 +59,18 @@ public class ContentServerTests : IClassFixture<Served>
         run.Click("btnUpdate");
         run.Until(() => run.Q<Button>("btnUpdate").enabledInHierarchy);
         Assert.Equal("获取版本 失败", run.Q<Label>("lblStatus").text);
+        Assert.False(run.Q<Button>("btnStart").enabledInHierarchy);
+
+        string platform = Path.Combine("YooAsset", "StandaloneLinux64"), folder = Directory.CreateTempSubdirectory().FullName;
+        Directory.CreateDirectory(Path.Combine(folder, platform));
+        foreach (var file in new[] { "PackageManifest_DefaultPackage.version", "PackageManifest_DefaultPackage_1.0.0.bytes", "ui.bundle" })
+            File.Copy(Path.Combine(ContentServer.Folder, platform, file), Path.Combine(folder, platform, file));
+        using (ContentServer.Serve(folder, "http://127.0.0.1:1001/"))
+        {
+            run.Click("btnUpdate");
+            run.Until(() => run.Q<Button>("btnUpdate").enabledInHierarchy);
+        }
+        Assert.Equal("资源下载失败", run.Q<Label>("lblStatus").text);
         Assert.False(run.Q<Button>("btnStart").enabledInHierarchy);
     }
 

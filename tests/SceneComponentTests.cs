@@ -59,6 +59,7 @@ public class SceneComponentTests
         drawing.aTextures = new[] { new RenderTexture(), new RenderTexture() };
         Graphics.Drawn.Clear();
 
+        Event.current = new Event { type = EventType.Repaint };
         drawing.Send("OnGUI");
 
         Assert.Equal(new[]

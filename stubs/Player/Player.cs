@@ -59,7 +59,11 @@ public class Player
             .Where(b => b.enabled).ToList();
         foreach (var b in behaviours.Where(_started.Add)) b.Send("Start");
         foreach (var b in behaviours) b.Send("Update");
-        foreach (var b in behaviours) b.Send("OnGUI");
+        foreach (var type in new[] { EventType.Layout, EventType.Repaint })
+        {
+            Event.current = new Event { type = type };
+            foreach (var b in behaviours) b.Send("OnGUI");
+        }
     }
 
     IEnumerable<VisualElement> Named(string name) =>

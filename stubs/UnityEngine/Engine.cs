@@ -136,6 +136,15 @@ namespace UnityEngine
         public static int width => 1920;
     }
 
+    public enum EventType { Layout, Repaint }
+
+    /// <summary>The event that OnGUI is called for; the Player sends a layout event, then a repaint, each frame.</summary>
+    public class Event
+    {
+        public static Event current;
+        public EventType type;
+    }
+
     public static class Graphics
     {
         internal static readonly List<(Rect Rect, Texture Texture, Material Material)> Drawn = new();
