@@ -144,7 +144,6 @@ public class Main : LocalUIBase
         btnConfig?.SetEnabled(false);
 
         // 按服务器 URL 拼 CdnRoot（YooAsset + Platform 后缀）
-        // 在 UpdateClicked 开始处覆盖 CdnRoot = BaseUrl + /YooAsset/<Platform>
         CdnRoot = SystemConfig.GetServerRoot() + "/" + YooAssetPrefix + "/" + SystemConfig.GetPlatformName();
 
         lblStatus.text = "正在初始化资源系统...";
@@ -219,8 +218,8 @@ public class Main : LocalUIBase
 
     InitializePackageOperation InitPackageAsync()
     {
-        string defaultHostServer = "https://assets.example/YooAsset/" + SystemConfig.GetPlatformName();
-        IRemoteService deliveryRemote = new RemoteService(CdnRoot, defaultHostServer);
+        string fallbackHostServer = "https://assets.example/YooAsset/" + SystemConfig.GetPlatformName();
+        IRemoteService deliveryRemote = new RemoteService(CdnRoot, fallbackHostServer);
         string sandboxRoot = Application.persistentDataPath;
         var fileSystemParameters = FileSystemParameters.CreateDefaultSandboxFileSystemParameters(deliveryRemote, Path.Combine(sandboxRoot, "CacheFiles"));
         fileSystemParameters.AddParameter(EFileSystemParameter.FILE_VERIFY_LEVEL, EFileVerifyLevel.Low);
