@@ -239,8 +239,7 @@ public class ConfigUI : LocalUIBase
     {
         string port = "";
         if (includePort && e.Port >= 1000) { port = ":" + e.Port; }
-        var url = e.Protocal + e.DomainName + port;
-        return url;
+        return e.Protocal + e.DomainName + port;
     }
 
     /// <summary>

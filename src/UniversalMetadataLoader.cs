@@ -44,7 +44,6 @@ public class UniversalMetadataLoader : MonoBehaviour
                 LoadImageErrorCode err = RuntimeApi.LoadMetadataForAOTAssembly(dllBytes, HomologousImageMode.SuperSet);
                 Debug.Log($"[Metadata] 补充 {dllName} 结果: {err}");
             }
-            dllBytes = null;
         }
     }
 
